@@ -1,0 +1,5 @@
+namespace AiObrada;
+
+public partial class App : System.Windows.Application
+{
+}
