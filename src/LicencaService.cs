@@ -19,7 +19,8 @@ public static partial class LicencaService
     // od ovog broja pokretanja bez kontakta prikazuje se upozorenje
     private const int UpozorenjePokretanjaBezKontakta = MaxPokretanjaBezKontakta - 5;
 
-    internal static string ServerUrl => LicencaUrl.TrimEnd('/');
+    // "server_url" u licenca_settings.json usmjerava čitanje i podršku na drugi server; licenca ostaje na LicencaUrl.
+    internal static string ServerUrl => LicencaSettings.Get("server_url", LicencaUrl).TrimEnd('/');
     internal static string ApiKljuc => LicencaKljuc;
     private const string LicencaUrl = "https://licenca.example/licenca"; // put do licenca.php, bez zadnjeg "/"
     private const string LicencaKljuc = "YOUR_LICENCE_API_KEY"; // tajni ključ serverskog endpointa

@@ -1,6 +1,8 @@
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using Microsoft.Win32;
 
 namespace AiObrada;
@@ -41,10 +43,12 @@ public partial class MainWindow : Window
             // than the expired state.
             st = LicencaService.Status();
         }
-        lblStatus.Text = (st == StatusLicence.Istekla || st == StatusLicence.Istice)
+        lblStatus.Text = (st == StatusLicence.IsteklaMeko || st == StatusLicence.UskoroIstice)
             ? LicencaService.Poruka()
             : "Licenca OK.";
         txtIdInstalacije.Text = LicencaSettings.Get("instalacija_id", "");
+        // The saved program picks the registry branch before the first database check below.
+        cmbProgram.SelectedIndex = DbConnection.OdabraniProgram = LicencaSettings.Get("program", "0") == "1" ? 1 : 0;
 
         lblFirma.Text = "";
 
@@ -82,14 +86,55 @@ public partial class MainWindow : Window
             MobilniObradaService.AnalizirajIzvod,
             MobilniObradaService.KnjiziIzvod);
 
-        // A missing or non-numeric stored port falls back to 8080.
-        int port = int.TryParse(LicencaSettings.Get("mobilni_port", "8080"), out int p) ? p : 8080;
+        // The same port that MrezaService gives the phone; a missing or invalid one falls back to 8080.
+        int port = MrezaService.Port();
         _mobilniServer.Pokreni(port);
 
         var adrese = MrezaService.LokalneAdrese();
         lblMobilnaAdresa.Text = adrese.Count > 0
             ? "U mobilnoj app upiši: " + string.Join("  ili  ", adrese.Select(a => a.Ip)) + $"   Port: {port}"
             : "Nema lokalne mrežne adrese — provjeri WiFi/LAN konekciju.";
+    }
+
+    private void CmbVrstaDokumenta_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // Fires while InitializeComponent runs, before the panels exist.
+        if (panelKalkulacija == null || panelTrosak == null) return;
+        bool trosak = cmbVrstaDokumenta.SelectedIndex == 1;
+        panelKalkulacija.Visibility = trosak ? Visibility.Collapsed : Visibility.Visible;
+        panelTrosak.Visibility = trosak ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private void BtnObradiRacun_Click(object sender, RoutedEventArgs e)
+    {
+        if (cmbVrstaDokumenta.SelectedIndex == 1)
+        {
+            var t = new TroskovPregledWindow { Owner = this };
+            t.ShowDialog();
+            txtRacunRezultat.Text = t.Potvrdjeno ? "Trošak proknjižen." : "Knjiženje troška otkazano ili nije završeno.";
+            return;
+        }
+
+        // Numbers fall back as the phone's stored settings do; an unparsable document number stays
+        // 0, which the posting rejects.
+        var parametri = new ParametriKnjizenja
+        {
+            TipObjekta = txtTipObjekta.Text.Trim(),
+            SifraObjekta = int.TryParse(txtSifraObjekta.Text.Trim(), out int so) ? so : 1,
+            DodajNaPostojeci = chkDodajNaPostojeci.IsChecked == true,
+            ImaPdvCheckbox = chkImaPdv.IsChecked == true,
+            KoristiPostojecuCijenu = chkKoristiPostojecuCijenu.IsChecked == true,
+            MarzaProcenat = double.TryParse(txtMarzaProcenat.Text.Trim(), NumberStyles.Any,
+                CultureInfo.InvariantCulture, out double m) ? m : 20,
+            BrojDokumenta = int.TryParse(txtBrojDokumenta.Text.Trim(), out int bd) ? bd : 0,
+        };
+        var w = new KalkulacijaPregledWindow(parametri) { Owner = this };
+        w.ShowDialog();
+        txtRacunRezultat.Text = w.Potvrdjeno
+            ? $"Kalkulacija proknjižena. Dobavljač: {w.Rezultat.Dobavljac.Naziv}, faktura {w.Rezultat.Dobavljac.BrojRacuna}, "
+              + $"stavki: {w.Rezultat.Stavke.Count}\n"
+              + string.Join("\n", w.Rezultat.Stavke.Select(s => $"{s.Naziv}: {s.Kolicina} × {s.Nc:0.00}"))
+            : "Knjiženje kalkulacije otkazano ili nije završeno.";
     }
 
     private void BtnObradiIzvod_Click(object sender, RoutedEventArgs e)
@@ -107,6 +152,7 @@ public partial class MainWindow : Window
     private void BtnSnimiPostavke_Click(object sender, RoutedEventArgs e)
     {
         DbConnection.OdabraniProgram = cmbProgram.SelectedIndex;
+        LicencaSettings.Set("program", DbConnection.OdabraniProgram.ToString());
         LicencaSettings.Set("mobilni_tip_objekta", txtMobilniTipObjekta.Text.Trim());
         LicencaSettings.Set("mobilni_sifra_objekta", txtMobilnaSifraObjekta.Text.Trim());
         LicencaSettings.Set("mobilna_marza", txtMobilnaMarza.Text.Trim());

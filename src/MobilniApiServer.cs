@@ -151,7 +151,7 @@ namespace AiObrada
             var json = TryParseJson(rezultat) as JObject;
             await VratiJson(ctx, new
             {
-                uspjeh = json?["uspjeh"]?.Value<bool>() ?? true,
+                uspjeh = json?["ok"]?.Value<bool>() ?? true,
                 poruka = json?["poruka"]?.ToString() ?? "Obrada završena",
                 podaci = json
             });
@@ -176,7 +176,7 @@ namespace AiObrada
             var json = TryParseJson(rezultat) as JObject;
             await VratiJson(ctx, new
             {
-                uspjeh = json?["uspjeh"]?.Value<bool>() ?? true,
+                uspjeh = json?["ok"]?.Value<bool>() ?? true,
                 poruka = json?["poruka"]?.ToString() ?? "Analiza završena",
                 podaci = json?["podaci"] ?? (object?)json
             });
@@ -192,7 +192,7 @@ namespace AiObrada
 
             string rezultat = await _knjiziIzvod(bodyStr);
             var json = TryParseJson(rezultat) as JObject;
-            bool uspjeh = json?["uspjeh"]?.Value<bool>() ?? true;
+            bool uspjeh = json?["ok"]?.Value<bool>() ?? true;
             string poruka = json?["poruka"]?.ToString() ?? "Knjiženje završeno";
             await VratiJson(ctx, new { uspjeh, poruka, podaci = json });
         }

@@ -288,7 +288,8 @@ namespace AiObrada
                     // 3. Upis ulaznog predračuna
                     await KnjiziRobniUlaz(conn, pregled, sifraKomitenta, p, rez);
 
-                    rez.Uspjesno = true;
+                    // KnjiziRobniUlaz leaves its reason in Poruka when it rolled back.
+                    rez.Uspjesno = string.IsNullOrEmpty(rez.Poruka);
                     return rez;
                 }
             }
@@ -302,9 +303,9 @@ namespace AiObrada
 
         /// <summary>
         /// Writes the type-21 document header, or checks that an existing one is present, and then
-        /// writes its lines, all in one transaction. Invalid input rolls back, logs, and returns
-        /// without throwing, so SnimiPregled still reports success and NoviBrojDokumenta stays
-        /// unset.
+        /// writes its lines, all in one transaction. Invalid input rolls back and returns without
+        /// throwing, with the reason in Poruka, so SnimiPregled reports the failure and
+        /// NoviBrojDokumenta stays unset.
         /// </summary>
         private static async Task KnjiziRobniUlaz(SqlConnection conn, PregledKalkulacije pregled, int sifraKomitenta, ParametriKnjizenja p, RezultatKnjizenja rez)
         {
@@ -330,10 +331,10 @@ namespace AiObrada
                     }
 
                     DateTime datRn;
-                    // The TryParseExact result is ignored. An unparseable or empty date leaves
-                    // datRn at DateTime.MinValue, which is outside the SQL datetime range, so the
-                    // insert fails and the booking rolls back.
-                    DateTime.TryParseExact(pregled.Dobavljac.DatumRacuna, new[] { "dd.MM.yyyy.", "dd.MM.yyyy", "d.M.yyyy.", "d.M.yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out datRn);
+                    // An unparseable or empty date falls back to today, as the expense posting
+                    // falls back to its posting date.
+                    if (!DateTime.TryParseExact(pregled.Dobavljac.DatumRacuna, new[] { "dd.MM.yyyy.", "dd.MM.yyyy", "d.M.yyyy.", "d.M.yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out datRn))
+                        datRn = DateTime.Today;
 
                     // Provjera PDV-a: PDV broj od 12 znakova znači PDV račun
                     if (!p.ImaPdvCheckbox)
@@ -374,7 +375,7 @@ namespace AiObrada
                     if (noviBrDok <= 0)
                     {
                         trans.Rollback();
-                        rez.Log.AppendLine("Neispravan ili prazan broj dokumenta — provjerite unos prije dodavanja stavki.");
+                        rez.Poruka = "Neispravan ili prazan broj dokumenta — provjerite unos prije dodavanja stavki.";
                         return;
                     }
 
@@ -387,7 +388,7 @@ namespace AiObrada
                         if (cnt == 0)
                         {
                             trans.Rollback();
-                            rez.Log.AppendLine($"Dokument 21-{noviBrDok} ne postoji za objekat {p.TipObjekta}-{p.SifraObjekta}!");
+                            rez.Poruka = $"Dokument 21-{noviBrDok} ne postoji za objekat {p.TipObjekta}-{p.SifraObjekta}!";
                             return;
                         }
                     }

@@ -228,9 +228,9 @@ public static class TroskovKnjizenjeService
     /// is committed before the document is written, so if the document write fails the supplier row
     /// remains and only the document is rolled back.
     /// </summary>
-    public static async Task<RezultatKnjizenjaTroska> SnimiPregled(PregledTroska pregled, DateTime datumKnjizenja)
+    public static async Task<RezultatKnjizenja> SnimiPregled(PregledTroska pregled, DateTime datumKnjizenja)
     {
-        var rez = new RezultatKnjizenjaTroska();
+        var rez = new RezultatKnjizenja();
         var connStr = DbConnection.DobijConnString();
         if (string.IsNullOrWhiteSpace(connStr)) { rez.Poruka = "Nema veze sa bazom — provjeri Postavke."; return rez; }
         if (pregled.Stavke.Count == 0) { rez.Poruka = "Nema stavki za knjiženje."; return rez; }

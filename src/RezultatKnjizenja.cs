@@ -2,7 +2,7 @@ using System.Text;
 
 namespace AiObrada
 {
-    public class RezultatKnjizenjaTroska
+    public class RezultatKnjizenja
     {
         public bool Uspjesno { get; set; }
         public int  NoviBrojDokumenta { get; set; }
