@@ -5,7 +5,7 @@ namespace AiObrada;
 
 /// <summary>
 /// Bank-statement row bound to the grid. Only Konto, TipAna and SifraAna raise PropertyChanged; the
-/// grid does not see changes to the other properties made after binding.
+/// grid does not see changes to the other properties made after binding until it is redrawn.
 /// </summary>
 public class StavkaIzvoda : INotifyPropertyChanged
 {
