@@ -304,8 +304,11 @@ namespace AiObrada
         public string Jm { get; set; } = "kom";
         public decimal PdvStopa { get; set; } = 17;
 
-        public string NazivRobe { get; set; } = "";
-        public int? SifraRobe { get; set; }
+        // Both notify, so a row matched by hand shows its code, article and colour at once.
+        private string _nazivRobe = "";
+        public string NazivRobe { get => _nazivRobe; set { _nazivRobe = value; Obavijesti(nameof(NazivRobe)); } }
+        private int? _sifraRobe;
+        public int? SifraRobe { get => _sifraRobe; set { _sifraRobe = value; Obavijesti(nameof(SifraRobe)); } }
 
         public decimal Kolicina { get; set; }
         public decimal Cijena { get; set; }

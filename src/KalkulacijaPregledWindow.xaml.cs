@@ -506,9 +506,6 @@ namespace AiObrada
             red.NacinSpajanja = "rucno";
             IzracunajCijenu(red);
             OsvjeziSazetak();
-            // SifraRobe and NazivRobe don't notify, so the row (its colour, code and article) is
-            // redrawn here.
-            GridStavke.Items.Refresh();
         }
 
         // ---------- prenos u artikle + kalkulacije ----------
