@@ -174,8 +174,6 @@ namespace AiObrada
             // Posting only needs at least one row. Rows with an unknown account or without a
             // partner code do not block it, and KnjiziIzvod may reject them.
             btnKnjizi.IsEnabled = ukupno > 0;
-            // KontoNepoznat and NedostajeSifra don't notify, so rows are redrawn after each edit.
-            GridStavke.Items.Refresh();
         }
 
         // ============================================================

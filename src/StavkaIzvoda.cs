@@ -4,8 +4,8 @@ using System.ComponentModel;
 namespace AiObrada;
 
 /// <summary>
-/// Bank-statement row bound to the grid. Only Konto, TipAna and SifraAna raise PropertyChanged; the
-/// grid does not see changes to the other properties made after binding until it is redrawn.
+/// Bank-statement row bound to the grid. Konto, TipAna, SifraAna and the two colour flags raise
+/// PropertyChanged; the grid does not see changes to the other properties made after binding.
 /// </summary>
 public class StavkaIzvoda : INotifyPropertyChanged
 {
@@ -27,8 +27,11 @@ public class StavkaIzvoda : INotifyPropertyChanged
     private int _sifraAna;
     public int SifraAna { get => _sifraAna; set { _sifraAna = value; Obavijesti(nameof(SifraAna)); } }
 
-    public bool KontoNepoznat { get; set; }
-    public bool NedostajeSifra { get; set; }
+    private bool _kontoNepoznat;
+    public bool KontoNepoznat { get => _kontoNepoznat; set { _kontoNepoznat = value; Obavijesti(nameof(KontoNepoznat)); } }
+
+    private bool _nedostajeSifra;
+    public bool NedostajeSifra { get => _nedostajeSifra; set { _nedostajeSifra = value; Obavijesti(nameof(NedostajeSifra)); } }
 
     public event PropertyChangedEventHandler? PropertyChanged;
     private void Obavijesti(string ime) =>
