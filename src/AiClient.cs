@@ -308,10 +308,10 @@ public static class AiClient
                 PrekoKvote = k.TryGetProperty("prekoKvote", out var pk) && pk.ValueKind == JsonValueKind.True
             };
 
-            // Preostalo stays null when the field is missing or not a number, so "unknown" differs
-            // from zero pages left.
-            if (k.TryGetProperty("preostalo", out var p) && p.ValueKind == JsonValueKind.Number)
-                r.Preostalo = p.GetInt32();
+            // Preostalo stays null when the field is missing or not a whole number, so "unknown"
+            // differs from zero pages left.
+            if (k.TryGetProperty("preostalo", out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out var preostalo))
+                r.Preostalo = preostalo;
 
             if (!r.Uspjeh)
             {
@@ -548,10 +548,10 @@ public static class AiClient
         e.TryGetProperty(ime, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
     /// <summary>
-    /// GetInt32 throws when the number is a fraction or outside Int32, for example 3.5.
+    /// A number that is a fraction or outside Int32, for example 3.5, gives 0 like a missing one.
     /// </summary>
     private static int Cijeli(JsonElement e, string ime) =>
-        e.TryGetProperty(ime, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : 0;
+        e.TryGetProperty(ime, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : 0;
 
     private static decimal Broj(JsonElement e, string ime)
     {
@@ -559,7 +559,7 @@ public static class AiClient
 
         // AI nekad vrati broj u stringu sa bosanskim decimalnim zarezom ili tačkom kao separatorom
         // hiljada, a nekad čist broj. Prihvataju se oba oblika.
-        if (v.ValueKind == JsonValueKind.Number) return v.GetDecimal();
+        if (v.ValueKind == JsonValueKind.Number) return v.TryGetDecimal(out var n) ? n : 0m;
         if (v.ValueKind != JsonValueKind.String) return 0m;
 
         // Spaces are removed first, so "1 234,56" is read as 1234,56.

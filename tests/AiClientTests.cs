@@ -53,10 +53,10 @@ public class AiClientTests : IDisposable
     public async Task FakturaPopunjavaPodrazumijevaneVrijednostiIBrojeveSaZarezom()
     {
         using var s = Server(200, """
-            {"success":true,"potroseno":3,"limit":100,"preostalo":97,
+            {"success":true,"potroseno":3,"limit":100,"preostalo":97,"trajanjeMs":1234.5,
              "dobavljac":{"naziv":"Dobavljač d.o.o.","idb":"4200000000001","pdv":"200000000001"},
              "faktura":{"broj":"F-77","datum":"2026-12-01","ukupnoSaPdv":"1.234,56"},
-             "stavke":[{"naziv":"Mlijeko","cijenaBezPdv":"1.234,56"},
+             "stavke":[{"redniBroj":1.5,"naziv":"Mlijeko","cijenaBezPdv":"1.234,56","iznosBezPdv":1e30},
                        {"redniBroj":7,"naziv":"Hljeb","jm":"kg","kolicina":"2,5","pdvStopa":0,"cijenaBezPdv":0}]}
             """);
 
@@ -68,7 +68,7 @@ public class AiClientTests : IDisposable
         Assert.Equal(new DateTime(2026, 12, 1), r.Faktura.Datum);
         Assert.Equal(97, r.Preostalo);
         var (prva, druga) = (r.Stavke[0], r.Stavke[1]);
-        Assert.Equal((1, "kom", 1m, 17m, 1234.56m), (prva.RedniBroj, prva.Jm, prva.Kolicina, prva.PdvStopa, prva.CijenaBezPdv));
+        Assert.Equal((1, "kom", 1m, 17m, 1234.56m, 0m), (prva.RedniBroj, prva.Jm, prva.Kolicina, prva.PdvStopa, prva.CijenaBezPdv, prva.IznosBezPdv));
         Assert.Equal((7, "kg", 2.5m, 0m), (druga.RedniBroj, druga.Jm, druga.Kolicina, druga.PdvStopa));
 
         var z = Assert.Single(s.Zahtjevi);
