@@ -61,19 +61,25 @@ public class MobilniApiTests : IDisposable
     }
 
     [Fact]
-    public async Task OdbijenoCitanjeIzvodaStizeKaoNeuspjeh()
+    public async Task OdbijenaObradaStizeKaoNeuspjeh()
     {
         using var citac = new LazniServer(_ => new Odgovor(200, """{"success":false,"poruka":"Kvota je potrošena."}"""));
         LicencaSettings.Set("server_url", citac.Url);
         LicencaSettings.Set("instalacija_id", "INST-3");
+        string fajl = Convert.ToBase64String(Encoding.UTF8.GetBytes("{}"));
 
         var (kod, json) = await Posalji(HttpMethod.Post, "/api/izvod/analiziraj",
-            $$"""{"fajlBase64":"{{Convert.ToBase64String(Encoding.UTF8.GetBytes("{}"))}}","fajlMimeType":"application/pdf"}""");
+            $$"""{"fajlBase64":"{{fajl}}","fajlMimeType":"application/pdf"}""");
 
         Assert.Equal(HttpStatusCode.OK, kod);
         Assert.False(json["uspjeh"]!.Value<bool>());
         Assert.Equal("AI greška: Kvota je potrošena.", json["poruka"]!.ToString());
         Assert.Equal("IZVOD", Assert.Single(citac.Zahtjevi).Polja["vrsta"]);
+
+        // Refused by the reader on Windows; here the path stops earlier, as WPF is missing.
+        // Both answer ok=false.
+        (_, json) = await Posalji(HttpMethod.Post, "/api/dokument", $$"""{"fajlBase64":"{{fajl}}","vrsta":1}""");
+        Assert.False(json["uspjeh"]!.Value<bool>());
     }
 }
 
