@@ -119,8 +119,10 @@ namespace AiObrada
 
             AiIzvodRezultat ai = await AiClient.ProcitajIzvod(_putanje);
             Napredak.Visibility = Visibility.Hidden;
-            btnPosalji.IsEnabled = true;
-            btnOdaberi.IsEnabled = true;
+            // After a good read both stay off until the lines are matched, so a second read
+            // cannot clear the grid while this one is still filling it.
+            btnPosalji.IsEnabled = !ai.Uspjeh;
+            btnOdaberi.IsEnabled = !ai.Uspjeh;
 
             if (!ai.Uspjeh)
             {
@@ -131,6 +133,8 @@ namespace AiObrada
 
             // A successful AI reply can still fail here, and in that case the grid stays empty.
             RezultatParsiranjaIzvoda rez = await IzvodKnjizenjeService.ParsirajIzvod(ai);
+            btnPosalji.IsEnabled = true;
+            btnOdaberi.IsEnabled = true;
             if (!rez.Uspjesno)
             {
                 lblStatus.Foreground = Brushes.Firebrick;
@@ -261,7 +265,10 @@ namespace AiObrada
             List<StavkaIzvoda> stavke = _redovi.ToList();
             string kontoBanke = txtKontoBanke.Text.Trim();
             // If no date is selected, today's date is used. The statement number is sent trimmed.
+            // Posting stays off during the call, so a second click cannot post the statement twice.
+            btnKnjizi.IsEnabled = false;
             RezultatKnjizenjaIzvoda rezKnj = await IzvodKnjizenjeService.KnjiziIzvod(stavke, kontoBanke, dpDatumIzvoda.SelectedDate ?? DateTime.Today, txtBrojIzvoda.Text.Trim(), _racunFirme);
+            btnKnjizi.IsEnabled = true;
 
             if (!rezKnj.Uspjesno)
             {

@@ -181,8 +181,10 @@ namespace AiObrada
             AiRezultat rez = await AiClient.ProcitajFakturu(_putanje);
 
             Napredak.Visibility = Visibility.Collapsed;
-            btnPosalji.IsEnabled = true;
-            btnOdaberi.IsEnabled = true;
+            // A read with items keeps both off until its rows are matched, so a second read cannot
+            // clear the grid while this one is still adding rows.
+            btnPosalji.IsEnabled = !rez.Uspjeh || rez.Stavke.Count == 0;
+            btnOdaberi.IsEnabled = btnPosalji.IsEnabled;
 
             if (!rez.Uspjeh)
             {
@@ -212,46 +214,63 @@ namespace AiObrada
             _datumFakture = rez.Faktura?.Datum;
 
             PanelZaglavlje.Visibility = Visibility.Visible;
-            // The supplier is matched before the invoice line is built. This sets _sifraKomitenta
-            // and _nazivKomitenta, which the posting relies on.
-            await SpojiDobavljaca();
-
-            lblFaktura.Text = "Faktura br. " + (string.IsNullOrWhiteSpace(_brojFakture) ? "—" : _brojFakture) +
-                              (_datumFakture.HasValue ? $"   •   {_datumFakture:dd.MM.yyyy}" : "") +
-                              (rez.Faktura != null && rez.Faktura.UkupnoSaPdv > 0 ? $"   •   ukupno sa PDV-om: {rez.Faktura.UkupnoSaPdv:0.00} KM" : "") +
-                              $"   •   model: {rez.Model}, {rez.TrajanjeMs / 1000.0:0.0} s" +
-                              (rez.BrojStrana > 1 ? $"   •   {rez.BrojStrana} strane" : "");
-
-            if (!string.IsNullOrWhiteSpace(rez.Napomene))
+            try
             {
-                lblNapomene.Text = "⚠ Napomena AI-a: " + rez.Napomene;
-                lblNapomene.Visibility = Visibility.Visible;
-            }
-            else
-            {
-                lblNapomene.Visibility = Visibility.Collapsed;
-            }
+                // The supplier is matched before the invoice line is built. This sets _sifraKomitenta
+                // and _nazivKomitenta, which the posting relies on.
+                await SpojiDobavljaca();
 
-            foreach (var st in rez.Stavke)
-            {
-                var red = new AiRedPregleda
+                lblFaktura.Text = "Faktura br. " + (string.IsNullOrWhiteSpace(_brojFakture) ? "—" : _brojFakture) +
+                                  (_datumFakture.HasValue ? $"   •   {_datumFakture:dd.MM.yyyy}" : "") +
+                                  (rez.Faktura != null && rez.Faktura.UkupnoSaPdv > 0 ? $"   •   ukupno sa PDV-om: {rez.Faktura.UkupnoSaPdv:0.00} KM" : "") +
+                                  $"   •   model: {rez.Model}, {rez.TrajanjeMs / 1000.0:0.0} s" +
+                                  (rez.BrojStrana > 1 ? $"   •   {rez.BrojStrana} strane" : "");
+
+                if (!string.IsNullOrWhiteSpace(rez.Napomene))
                 {
-                    RedniBroj = st.RedniBroj,
-                    NazivSaFakture = st.Naziv,
-                    Barkod = st.Barkod,
-                    Jm = st.Jm,
-                    Kolicina = st.Kolicina,
-                    Cijena = st.CijenaZaKalkulaciju,
-                    Rabat = st.RabatProcenat,
-                    PdvStopa = st.PdvStopa
-                };
-                // Items are matched one after another. Each call opens its own connection, so a
-                // 40-line invoice makes 40 connections.
-                await SpojiAutomatski(red);
-                // The price must be computed after matching, because an unmatched row gets price 0
-                // and a hint instead.
-                IzracunajCijenu(red);
-                _redovi.Add(red);
+                    lblNapomene.Text = "⚠ Napomena AI-a: " + rez.Napomene;
+                    lblNapomene.Visibility = Visibility.Visible;
+                }
+                else
+                {
+                    lblNapomene.Visibility = Visibility.Collapsed;
+                }
+
+                foreach (var st in rez.Stavke)
+                {
+                    var red = new AiRedPregleda
+                    {
+                        RedniBroj = st.RedniBroj,
+                        NazivSaFakture = st.Naziv,
+                        Barkod = st.Barkod,
+                        Jm = st.Jm,
+                        Kolicina = st.Kolicina,
+                        Cijena = st.CijenaZaKalkulaciju,
+                        Rabat = st.RabatProcenat,
+                        PdvStopa = st.PdvStopa
+                    };
+                    // Items are matched one after another. Each call opens its own connection, so a
+                    // 40-line invoice makes 40 connections.
+                    await SpojiAutomatski(red);
+                    // The price must be computed after matching, because an unmatched row gets price 0
+                    // and a hint instead.
+                    IzracunajCijenu(red);
+                    _redovi.Add(red);
+                }
+            }
+            catch (Exception ex)
+            {
+                // An unreachable database or a failed query ends the matching with a message. The
+                // rows matched so far are dropped, so half an invoice is never posted.
+                _redovi.Clear();
+                lblStatus.Foreground = Brushes.Firebrick;
+                lblStatus.Text = "✖ Greška baze pri povezivanju: " + ex.Message;
+                return;
+            }
+            finally
+            {
+                btnPosalji.IsEnabled = true;
+                btnOdaberi.IsEnabled = true;
             }
 
             OsvjeziSazetak();

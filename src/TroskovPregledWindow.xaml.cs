@@ -127,9 +127,10 @@ public partial class TroskovPregledWindow : Window
         var ai = await AiClient.ProcitajTrosak(_putanje);
         Napredak.Visibility = Visibility.Collapsed;
         // Only send and pick are re-enabled; posting stays off until OsvjeziSazetak finds at least
-        // one row.
-        btnPosalji.IsEnabled = true;
-        btnOdaberi.IsEnabled = true;
+        // one row. After a good read they wait for the preview too, so a second read cannot clear
+        // the grid while this one is still filling it.
+        btnPosalji.IsEnabled = !ai.Uspjeh;
+        btnOdaberi.IsEnabled = !ai.Uspjeh;
 
         if (!ai.Uspjeh)
         {
@@ -145,6 +146,8 @@ public partial class TroskovPregledWindow : Window
         _datumFakture = ai.Faktura?.Datum;
 
         var pregled = await TroskovKnjizenjeService.PripremiPregled(ai);
+        btnPosalji.IsEnabled = true;
+        btnOdaberi.IsEnabled = true;
         if (!pregled.Uspjesno)
         {
             lblStatus.Foreground = System.Windows.Media.Brushes.Firebrick;
@@ -246,8 +249,11 @@ public partial class TroskovPregledWindow : Window
             Stavke = _redovi.ToList()
         };
 
-        // An empty posting date falls back to today.
+        // An empty posting date falls back to today. Posting stays off during the call, so a second
+        // click cannot post the expense twice.
+        btnPrenesi.IsEnabled = false;
         var rezultat = await TroskovKnjizenjeService.SnimiPregled(pregled, dpDatumKnjizenja.SelectedDate ?? DateTime.Today);
+        btnPrenesi.IsEnabled = true;
         if (!rezultat.Uspjesno)
         {
             MessageBox.Show(rezultat.Poruka, "Greška pri knjiženju", MessageBoxButton.OK, MessageBoxImage.Error);
