@@ -178,7 +178,7 @@ public partial class NoviArtikalDialog : Window
         if (Asortiman != null && Asortiman.MinMarz > 0)
         {
             var ncSaPdv = NcSaPdv();
-            // NC with VAT 10.0000 and a 20% minimum gives 12.00, then rounds to the nearest 0.05.
+            // NC with VAT 10.0000 and a 20% minimum gives 12.00, then rounds up to the next 0.05.
             var predlog = ncSaPdv * (1 + Asortiman.MinMarz / 100m);
             txtProdajnaCijena.Text = ZaokruziNa5Feninga(predlog).ToString("0.00", CultureInfo.InvariantCulture);
             lblPredlog.Text = $"Predloženo: NC sa PDV-om ({ncSaPdv:0.00} KM) + minimalna marža asortimana ({Asortiman!.MinMarz:0.#}%).";
@@ -247,9 +247,8 @@ public partial class NoviArtikalDialog : Window
         if (minMarz > 0 && marza < minMarz)
         {
             lblMarza.Foreground = Brushes.Firebrick;
-            // The lowest allowed price is rounded to 0.05 the same way the proposal is. Rounding
-            // down can give a price just below the exact minimum, which the check then still
-            // rejects.
+            // The lowest allowed price is rounded up to 0.05 the same way the proposal is, so it
+            // never falls below the exact minimum.
             var min5 = ZaokruziNa5Feninga(ncSaPdv * (1 + minMarz / 100m));
             lblUpozorenje.Text = $"⛔ Cijena {unesenaCijena:0.00} KM daje maržu {marza:0.##}% — ispod dozvoljenog " +
                                  $"minimuma ({minMarz:0.##}%). Cijena mora biti veća ili jednaka {min5:0.00} KM.";
@@ -271,11 +270,11 @@ public partial class NoviArtikalDialog : Window
     }
 
     /// <summary>
-    /// Rounds to a multiple of 0.05 with midpoints away from zero: 12.025 becomes 12.05 and 12.02
-    /// becomes 12.00.
+    /// Rounds up to a multiple of 0.05, so a price built from a minimum margin stays at or above
+    /// it: 12.012 becomes 12.05 and 12.00 stays 12.00.
     /// </summary>
     private static decimal ZaokruziNa5Feninga(decimal cijena) =>
-        Math.Round(cijena / 0.05m, MidpointRounding.AwayFromZero) * 0.05m;
+        Math.Ceiling(cijena / 0.05m) * 0.05m;
 
     private async void Snimi_Click(object sender, RoutedEventArgs e)
     {
@@ -323,6 +322,9 @@ public partial class NoviArtikalDialog : Window
             return;
         }
 
+        // Saving stays off while the insert runs, so a second click cannot add the item twice.
+        var dugme = (System.Windows.Controls.Button)sender;
+        dugme.IsEnabled = false;
         try
         {
             await using var conn = new SqlConnection(cs);
@@ -347,8 +349,10 @@ public partial class NoviArtikalDialog : Window
             }
 
             // The next code is MAX+1 and starts at 1 on an empty table. It is read and inserted in
-            // separate commands on the same connection.
-            await using var cmdMax = new SqlCommand("SELECT ISNULL(MAX(SIFROB), 0) + 1 FROM Robe", conn);
+            // one serializable transaction, so a save from another operator at the same moment
+            // waits or fails instead of taking the same code.
+            await using var trans = (SqlTransaction)await conn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable);
+            await using var cmdMax = new SqlCommand("SELECT ISNULL(MAX(SIFROB), 0) + 1 FROM Robe", conn, trans);
             var novaSifra = Convert.ToInt32(await cmdMax.ExecuteScalarAsync());
             var efektivniBarkod = string.IsNullOrWhiteSpace(barkod) ? novaSifra.ToString() : barkod;
             // The name is cut to 50 characters, and the shortened name is what the caller gets in
@@ -369,7 +373,7 @@ public partial class NoviArtikalDialog : Window
                     VALUES
                     (@sif, @bar, @naz, @asort, @nc, 'KOM', 0, 0, 1,
                      0, @tar, 0, 1, 2, 0,
-                     'D', 1, 0, 0)", conn);
+                     'D', 1, 0, 0)", conn, trans);
             cmdIn.Parameters.AddWithValue("@sif", novaSifra);
             cmdIn.Parameters.AddWithValue("@bar", efektivniBarkod);
             cmdIn.Parameters.AddWithValue("@naz", skraceniNaziv);
@@ -379,6 +383,7 @@ public partial class NoviArtikalDialog : Window
             cmdIn.Parameters.AddWithValue("@tar", sifTar);
 
             await cmdIn.ExecuteNonQueryAsync();
+            await trans.CommitAsync();
 
             NovaSifra = novaSifra;
             NoviNaziv = skraceniNaziv;
@@ -390,6 +395,10 @@ public partial class NoviArtikalDialog : Window
         {
             MessageBox.Show($"Artikal se nije mogao snimiti:\n\n{ex.Message}", "AiObrada",
                 MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        finally
+        {
+            dugme.IsEnabled = true;
         }
     }
 }
