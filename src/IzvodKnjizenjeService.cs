@@ -143,8 +143,8 @@ namespace AiObrada
 
                 // Everything from the BRNAL number to the bank total is one unit; any throw inside
                 // rolls back the header, every line and every partner created or updated on the
-                // way.
-                using var trans = conn.BeginTransaction();
+                // way. It is serializable, so the MAX reads below hold against a parallel posting.
+                using var trans = conn.BeginTransaction(IsolationLevel.Serializable);
                 try
                 {
                     int brIzvoda;
@@ -156,9 +156,8 @@ namespace AiObrada
                     // Generisemo novi broj naloga (BRNAL)
                     using var cmdBr = new SqlCommand(
                         "SELECT ISNULL(MAX(BRNAL),0)+1 FROM OpisNaloga", conn, trans);
-                    // The next BRNAL is MAX+1 read inside the transaction. Two postings that read
-                    // at the same moment can get the same number, because nothing here locks
-                    // OpisNaloga.
+                    // The next BRNAL is MAX+1 read inside the transaction. A posting that reads
+                    // at the same moment waits or fails instead of getting the same number.
                     int brNaloga = Convert.ToInt32(await cmdBr.ExecuteScalarAsync());
 
                     // Kreiramo nalog u OpisNaloga
@@ -173,6 +172,9 @@ namespace AiObrada
                     int rbr = 1;
                     decimal ukupnoDuguje = 0;
                     decimal ukupnoPotrazuje = 0;
+                    // Partners created by this posting, by type, name and account, so that a second
+                    // line from the same unknown partner uses the code made for the first.
+                    var noviKomitenti = new Dictionary<(string, string, string), int>();
 
                     // Knjižimo svaku stavku
                     foreach (var s in stavke)
@@ -202,11 +204,14 @@ namespace AiObrada
                             }
                         }
 
+                        if (ana == 0 && noviKomitenti.TryGetValue((tipAna, opisSaIzvoda, racunSaIzvoda), out int vecDodan))
+                            s.SifraAna = ana = vecDodan;
+
                         // Ako stavka nema analitiku (ana == 0), kreiramo novog komitenta
                         if (!string.IsNullOrWhiteSpace(tipAna) && tipAna != "-" && ana == 0)
                         {
                             // New partner codes are MAX(SIFRA)+1 over the whole Komitenti table,
-                            // regardless of TIP, and are read inside the transaction.
+                            // regardless of TIP, and are read inside the serializable transaction.
                             using (var cmdMax = new SqlCommand("SELECT ISNULL(MAX(SIFRA),0)+1 FROM Komitenti", conn, trans))
                             {
                                 ana = Convert.ToInt32(await cmdMax.ExecuteScalarAsync());
@@ -230,6 +235,7 @@ namespace AiObrada
                             cmdIns.Parameters.AddWithValue("@protukonto", dobavKonto);
                             await cmdIns.ExecuteNonQueryAsync();
                             s.SifraAna = ana;
+                            noviKomitenti[(tipAna, opisSaIzvoda, racunSaIzvoda)] = ana;
                         }
                         else if (!string.IsNullOrWhiteSpace(tipAna) && tipAna != "-" && ana > 0 && !string.IsNullOrEmpty(racunSaIzvoda))
                         {

@@ -43,8 +43,8 @@ namespace AiObrada
         }
 
         /// <summary>
-        /// Runs on every keystroke and overlapping calls are not cancelled, so whichever query
-        /// finishes last sets the grid. Errors are swallowed and leave an empty grid.
+        /// Runs on every keystroke and overlapping calls are not cancelled; only a query for the
+        /// current text sets the grid. Errors are swallowed and leave an empty grid.
         /// </summary>
         private async Task Pretrazi()
         {
@@ -102,6 +102,7 @@ namespace AiObrada
             }
             catch { }
 
+            if (pojam != (txtPretraga.Text ?? "").Trim()) return;
             dgKomitenti.ItemsSource = lista;
         }
 
@@ -139,11 +140,13 @@ namespace AiObrada
             {
                 using var conn = new SqlConnection(connStr);
                 await conn.OpenAsync();
+                // The client and its vehicle row are written together or not at all.
+                using var trans = conn.BeginTransaction();
                 int novaSifra;
                 // The next code is the max for this type plus one, so codes are numbered per type;
                 // e.g. max 57 gives 58, an empty type gives 1. Two users adding at once can read
                 // the same max.
-                using (var cmdMax = new SqlCommand("SELECT ISNULL(MAX(SIFRA), 0) + 1 FROM Komitenti WHERE TIP=@t", conn))
+                using (var cmdMax = new SqlCommand("SELECT ISNULL(MAX(SIFRA), 0) + 1 FROM Komitenti WHERE TIP=@t", conn, trans))
                 {
                     cmdMax.Parameters.AddWithValue("@t", _tip);
                     novaSifra = Convert.ToInt32(await cmdMax.ExecuteScalarAsync());
@@ -153,7 +156,7 @@ namespace AiObrada
                 string insSql = @"INSERT INTO Komitenti
                     (TIP, SIFRA, NAZ1, NAZ3, konto, SIFOPST, PROTUKONTO, PDV, SYNC)
                     VALUES (@t, @s, @naz, @pdv, '2110', 0, '4320', 1, 0)";
-                using (var cmdIns = new SqlCommand(insSql, conn))
+                using (var cmdIns = new SqlCommand(insSql, conn, trans))
                 {
                     cmdIns.Parameters.AddWithValue("@t", _tip);
                     cmdIns.Parameters.AddWithValue("@s", novaSifra);
@@ -163,14 +166,15 @@ namespace AiObrada
                 }
                 // Standardni prazan red u komitentivozila za novog komitenta.
                 string vozSql = "INSERT INTO komitentivozila (TIPKOM, SIFKOM, SIFRA, TIP, REGOZNAKA, SYNC) VALUES (@t, @s, 0, '-', 'NEPOZNATO', 0)";
-                // The two inserts are not in a transaction, so if this one fails the client row
-                // stays and the dialog does not close.
-                using (var cmdV = new SqlCommand(vozSql, conn))
+                // If this insert fails, the client row is rolled back too and the dialog does not
+                // close.
+                using (var cmdV = new SqlCommand(vozSql, conn, trans))
                 {
                     cmdV.Parameters.AddWithValue("@t", _tip);
                     cmdV.Parameters.AddWithValue("@s", novaSifra);
                     await cmdV.ExecuteNonQueryAsync();
                 }
+                trans.Commit();
                 Potvrdi(novaSifra);
             }
             catch (Exception ex) { MessageBox.Show("Komitent se nije mogao dodati:\n\n" + ex.Message, "AiObrada", MessageBoxButton.OK, MessageBoxImage.Error); }

@@ -35,8 +35,8 @@ namespace AiObrada
         }
 
         /// <summary>
-        /// Each keystroke starts a new query; the last one to finish sets the grid, and any error
-        /// yields an empty list.
+        /// Each keystroke starts a new query; only one for the current text sets the grid, and any
+        /// error yields an empty list.
         /// </summary>
         private async Task Pretrazi()
         {
@@ -71,6 +71,7 @@ namespace AiObrada
             }
             catch { }
 
+            if (pojam != (txtPretraga.Text ?? "").Trim()) return;
             dgKonta.ItemsSource = lista;
         }
 

@@ -54,8 +54,8 @@ namespace AiObrada
             try
             {
                 // Each call opens its own connection and is awaited from TextChanged, so
-                // overlapping searches can finish out of order; the last one to finish sets the
-                // grid.
+                // overlapping searches can finish out of order; only the one for the current text
+                // sets the grid.
                 using var sqlConn = new SqlConnection(conn);
                 await sqlConn.OpenAsync();
 
@@ -85,8 +85,10 @@ namespace AiObrada
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
-            // This runs even after an error, so a failed search shows an empty or partial list
-            // rather than the previous results.
+            // A search for text that has since changed is dropped. Otherwise this runs even after
+            // an error, so a failed search shows an empty or partial list rather than the previous
+            // results.
+            if (pojam != (txtPretraga.Text ?? "").Trim()) return;
             dgRoba.ItemsSource = lista;
         }
 

@@ -246,11 +246,11 @@ public static class TroskovKnjizenjeService
             // 1) Ako dobavljač ne postoji — dodaj novog
             if (!pregled.Dobavljac.PostojiUBazi)
             {
-                using var transK = conn.BeginTransaction();
+                using var transK = conn.BeginTransaction(System.Data.IsolationLevel.Serializable);
                 try
                 {
-                    // The next SIFRA is taken as MAX + 1 among TIP 'K' rows. This read takes no
-                    // lock hints, so unlike the document number it is not held against a parallel
+                    // The next SIFRA is taken as MAX + 1 among TIP 'K' rows. The transaction is
+                    // serializable, so like the document number it is held against a parallel
                     // insert.
                     using (var cmdMaxK = new SqlCommand(
                         "SELECT ISNULL(MAX(SIFRA), 0) + 1 FROM Komitenti WHERE TIP='K'", conn, transK))
