@@ -78,9 +78,9 @@ namespace AiObrada
             var odabrane = dlg.FileNames.OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
             // At most 5 pages are allowed per statement. If there are more, the earlier choice is
             // kept unchanged.
-            if (odabrane.Count > 5)
+            if (odabrane.Count > AiClient.MaxStrana)
             {
-                MessageBox.Show($"Najviše {5} strana po izvodu, a odabrano je {odabrane.Count}.",
+                MessageBox.Show($"Najviše {AiClient.MaxStrana} strana po izvodu, a odabrano je {odabrane.Count}.",
                     "AiObrada", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }

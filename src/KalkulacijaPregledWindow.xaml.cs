@@ -114,9 +114,9 @@ namespace AiObrada
 
             // Limits are checked before anything is stored: at most 5 pages, 12 MB per page and 30
             // MB in total. A rejected choice leaves the previous selection in _putanje.
-            if (izabrano.Count > 5)
+            if (izabrano.Count > AiClient.MaxStrana)
             {
-                MessageBox.Show($"Najviše 5 strana po fakturi, a odabrano je {izabrano.Count}.",
+                MessageBox.Show($"Najviše {AiClient.MaxStrana} strana po fakturi, a odabrano je {izabrano.Count}.",
                     "AiObrada", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
@@ -131,20 +131,19 @@ namespace AiObrada
                     return;
                 }
                 var info = new FileInfo(f);
-                // 12L keeps the product in long arithmetic. Lengths are compared in bytes, while
-                // the messages show whole MB rounded down.
-                if (info.Length > 12L * 1024 * 1024)
+                // Lengths are compared in bytes, while the messages show whole MB rounded down.
+                if (info.Length > AiClient.MaxVelicina)
                 {
-                    MessageBox.Show($"„{info.Name}“ je {info.Length / 1024 / 1024} MB, a dozvoljeno je do 12 MB po strani.",
+                    MessageBox.Show($"„{info.Name}“ je {info.Length / 1024 / 1024} MB, a dozvoljeno je do {AiClient.MaxVelicina / 1024 / 1024} MB po strani.",
                         "AiObrada", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
                 ukupno += info.Length;
             }
 
-            if (ukupno > 30L * 1024 * 1024)
+            if (ukupno > AiClient.MaxUkupno)
             {
-                MessageBox.Show($"Sve strane zajedno su {ukupno / 1024 / 1024} MB, a dozvoljeno je do 30 MB.",
+                MessageBox.Show($"Sve strane zajedno su {ukupno / 1024 / 1024} MB, a dozvoljeno je do {AiClient.MaxUkupno / 1024 / 1024} MB.",
                     "AiObrada", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
