@@ -95,9 +95,9 @@ public partial class TroskovPregledWindow : Window
         var izabrano = dlg.FileNames.OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
         // The limit is checked before _putanje is touched, so a rejected pick keeps the previous
         // selection.
-        if (izabrano.Count > 5)
+        if (izabrano.Count > AiClient.MaxStrana)
         {
-            MessageBox.Show($"Najviše 5 strana po računu, a odabrano je {izabrano.Count}.",
+            MessageBox.Show($"Najviše {AiClient.MaxStrana} strana po računu, a odabrano je {izabrano.Count}.",
                 "AiObrada", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
