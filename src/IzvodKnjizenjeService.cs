@@ -161,13 +161,13 @@ namespace AiObrada
                     int brNaloga = Convert.ToInt32(await cmdBr.ExecuteScalarAsync());
 
                     // Kreiramo nalog u OpisNaloga
-                    using var cmdBr2 = new SqlCommand(
+                    using var cmdNalog = new SqlCommand(
                         @"INSERT INTO OpisNaloga (BRNAL, DATUM, OPIS, TIPNAL, SYNC)
                           VALUES (@br, @dt, @op, 'IZV', 0)", conn, trans);
-                    cmdBr2.Parameters.AddWithValue("@br", brNaloga);
-                    cmdBr2.Parameters.AddWithValue("@dt", datumIzvoda);
-                    cmdBr2.Parameters.AddWithValue("@op", "IZVOD BANKE BR. " + brIzvoda.ToString());
-                    await cmdBr2.ExecuteNonQueryAsync();
+                    cmdNalog.Parameters.AddWithValue("@br", brNaloga);
+                    cmdNalog.Parameters.AddWithValue("@dt", datumIzvoda);
+                    cmdNalog.Parameters.AddWithValue("@op", "IZVOD BANKE BR. " + brIzvoda.ToString());
+                    await cmdNalog.ExecuteNonQueryAsync();
 
                     int rbr = 1;
                     decimal ukupnoDuguje = 0;
@@ -481,10 +481,10 @@ namespace AiObrada
                 // Only the first space-separated word is searched, and only among accounts
                 // starting with "20" that are marked for posting. An empty first word gives "%%",
                 // which matches any such account.
-                string pc = nazivIzvoda.Split(' ').FirstOrDefault() ?? nazivIzvoda;
+                string prvaRijec = nazivIzvoda.Split(' ').FirstOrDefault() ?? nazivIzvoda;
                 using var cmd = new SqlCommand(
                     "SELECT TOP 1 konto FROM Konta WHERE NAZIV LIKE @naziv AND konto LIKE '20%' AND ZaKontiranje = 1", conn);
-                cmd.Parameters.AddWithValue("@naziv", "%" + pc + "%");
+                cmd.Parameters.AddWithValue("@naziv", "%" + prvaRijec + "%");
                 return (await cmd.ExecuteScalarAsync())?.ToString();
             }
             catch { return null; }

@@ -44,9 +44,9 @@ namespace AiObrada
 
         private async Task Pretrazi()
         {
-            string conn = DbConnection.DobijConnString();
+            string cs = DbConnection.DobijConnString();
             // With no connection string the grid is left unchanged and no message is shown.
-            if (string.IsNullOrWhiteSpace(conn)) return;
+            if (string.IsNullOrWhiteSpace(cs)) return;
 
             string pojam = (txtPretraga.Text ?? "").Trim();
             var lista = new List<RedRobe>();
@@ -56,8 +56,8 @@ namespace AiObrada
                 // Each call opens its own connection and is awaited from TextChanged, so
                 // overlapping searches can finish out of order; only the one for the current text
                 // sets the grid.
-                using var sqlConn = new SqlConnection(conn);
-                await sqlConn.OpenAsync();
+                using var conn = new SqlConnection(cs);
+                await conn.OpenAsync();
 
                 // An empty or whitespace term lists the first 50 items by name; otherwise the term
                 // is matched as a substring of name or barcode, still capped at 50.
@@ -65,7 +65,7 @@ namespace AiObrada
                     ? "SELECT TOP 50 SIFROB, NAZIV, BARKOD, NC FROM Robe ORDER BY NAZIV"
                     : "SELECT TOP 50 SIFROB, NAZIV, BARKOD, NC FROM Robe WHERE NAZIV LIKE @p OR BARKOD LIKE @p ORDER BY NAZIV";
 
-                using var cmd = new SqlCommand(sql, sqlConn);
+                using var cmd = new SqlCommand(sql, conn);
                 // The term is bound as a parameter, so quotes in it cannot change the SQL; LIKE
                 // wildcards such as % or _ typed by the user still act as wildcards.
                 if (!string.IsNullOrWhiteSpace(pojam)) cmd.Parameters.AddWithValue("@p", "%" + pojam + "%");

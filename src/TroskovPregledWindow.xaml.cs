@@ -298,8 +298,8 @@ public static class UnosDijalog
         };
         var panel = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(16) };
         panel.Children.Add(new System.Windows.Controls.TextBlock { Text = poruka, TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 0, 0, 8) });
-        var pretraga = new System.Windows.Controls.TextBox { Text = podrazumijevano, Margin = new System.Windows.Thickness(0, 0, 0, 12) };
-        panel.Children.Add(pretraga);
+        var unos = new System.Windows.Controls.TextBox { Text = podrazumijevano, Margin = new System.Windows.Thickness(0, 0, 0, 12) };
+        panel.Children.Add(unos);
 
         var reda = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
         var dugmeOk = new System.Windows.Controls.Button { Content = "OK", Width = 70, Margin = new System.Windows.Thickness(0, 0, 8, 0), IsDefault = true };
@@ -313,9 +313,9 @@ public static class UnosDijalog
         // Only OK sets potvrdjeno; Cancel and the close box leave it false, so the caller gets
         // null.
         dugmeOk.Click += (_, _) => { potvrdjeno = true; prozor.DialogResult = true; };
-        pretraga.Focus();
-        pretraga.SelectAll();
+        unos.Focus();
+        unos.SelectAll();
         prozor.ShowDialog();
-        return potvrdjeno ? pretraga.Text : null;
+        return potvrdjeno ? unos.Text : null;
     }
 }
