@@ -147,10 +147,9 @@ namespace AiObrada
                 using var trans = conn.BeginTransaction(IsolationLevel.Serializable);
                 try
                 {
-                    int brIzvoda;
                     // An unparsable or zero statement number becomes 1; it is only used in
                     // descriptions.
-                    int.TryParse(brojIzvodaTekst, out brIzvoda);
+                    int.TryParse(brojIzvodaTekst, out int brIzvoda);
                     if (brIzvoda == 0) brIzvoda = 1;
 
                     // Generisemo novi broj naloga (BRNAL)

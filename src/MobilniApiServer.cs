@@ -187,10 +187,9 @@ namespace AiObrada
             var body = await CitajJson(ctx);
             if (body == null) { await VratiGresku(ctx, 400, "Neispravan JSON"); return; }
 
-            string bodyStr = body.ToString();
             _log($"  Knjiženje izvoda...{Environment.NewLine}");
 
-            string rezultat = await _knjiziIzvod(bodyStr);
+            string rezultat = await _knjiziIzvod(body.ToString());
             var json = TryParseJson(rezultat) as JObject;
             bool uspjeh = json?["ok"]?.Value<bool>() ?? true;
             string poruka = json?["poruka"]?.ToString() ?? "Knjiženje završeno";

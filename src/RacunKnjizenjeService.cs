@@ -326,14 +326,12 @@ namespace AiObrada
                     {
                         cmdBr.Parameters.AddWithValue("@tp", p.TipObjekta);
                         cmdBr.Parameters.AddWithValue("@sf", p.SifraObjekta);
-                        object val = await cmdBr.ExecuteScalarAsync();
-                        noviBrDok = Convert.ToInt32(val);
+                        noviBrDok = Convert.ToInt32(await cmdBr.ExecuteScalarAsync());
                     }
 
-                    DateTime datRn;
                     // An unparseable or empty date falls back to today, as the expense posting
                     // falls back to its posting date.
-                    if (!DateTime.TryParseExact(pregled.Dobavljac.DatumRacuna, new[] { "dd.MM.yyyy.", "dd.MM.yyyy", "d.M.yyyy.", "d.M.yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out datRn))
+                    if (!DateTime.TryParseExact(pregled.Dobavljac.DatumRacuna, new[] { "dd.MM.yyyy.", "dd.MM.yyyy", "d.M.yyyy.", "d.M.yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime datRn))
                         datRn = DateTime.Today;
 
                     // Provjera PDV-a: PDV broj od 12 znakova znači PDV račun
@@ -344,9 +342,8 @@ namespace AiObrada
                         imaPdv = (pregled.Dobavljac.PdvBroj.Length == 12) ? 1 : 0;
                     }
 
-                    int rokPlac;
                     // A payment term that is not numeric becomes 0 days.
-                    if (!int.TryParse(pregled.Dobavljac.RokPlacanja, out rokPlac)) rokPlac = 0;
+                    if (!int.TryParse(pregled.Dobavljac.RokPlacanja, out int rokPlac)) rokPlac = 0;
 
                     string sqlInsHead = @"INSERT INTO RobaDokument
                         (TIPOBJ, SIFOBJ, TIPDOK, BRDOK, DATUM, TIPKOM, KOMITID, VOZILOID, BRFAK, FAKDAT, DOPDAT,
@@ -403,8 +400,7 @@ namespace AiObrada
                     cmdMaxR.Parameters.AddWithValue("@tp", p.TipObjekta);
                     cmdMaxR.Parameters.AddWithValue("@sf", p.SifraObjekta);
                     cmdMaxR.Parameters.AddWithValue("@br", noviBrDok);
-                    object valR = await cmdMaxR.ExecuteScalarAsync();
-                    int rbr = Convert.ToInt32(valR);
+                    int rbr = Convert.ToInt32(await cmdMaxR.ExecuteScalarAsync());
 
                     foreach (var red in pregled.Stavke)
                     {

@@ -309,7 +309,6 @@ public static class TroskovKnjizenjeService
                 }
 
                 // POZIV — datum pozivanja iz fakture
-                DateTime datumPoziva;
                 // The preview stores DatumRacuna as dd.MM.yyyy. The other formats also accept
                 // day-first dates with a trailing dot or without leading zeros. On a parse failure
                 // the out value stays default, which is caught on the next line and replaced by
@@ -317,7 +316,7 @@ public static class TroskovKnjizenjeService
                 DateTime.TryParseExact(pregled.Dobavljac.DatumRacuna, 
                     new[] { "dd.MM.yyyy.", "dd.MM.yyyy", "d.M.yyyy.", "d.M.yyyy" }, 
                     System.Globalization.CultureInfo.InvariantCulture, 
-                    System.Globalization.DateTimeStyles.None, out datumPoziva);
+                    System.Globalization.DateTimeStyles.None, out DateTime datumPoziva);
                 if (datumPoziva == default) datumPoziva = datumKnjizenja;
 
                 // Opis dokumenta — iz prve stavke ili opis fakture
