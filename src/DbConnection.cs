@@ -18,17 +18,17 @@ public static class DbConnection
     {
         // The selected program decides which product's registry branch is read; any value other
         // than 1 falls back to Finans.
-        string REGISTRY_KEY_PATH = OdabraniProgram == 1
+        string putanjaKljuca = OdabraniProgram == 1
             ? @"Software\Ixlevik\MultiFin\Server"
             : @"Software\Ixlevik\Finans\Server";
 
         try
         {
-            using var key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH);
+            using var key = Registry.CurrentUser.OpenSubKey(putanjaKljuca);
             if (key == null)
             {
                 MessageBox.Show(
-                    $"Registry ključ nije pronađen: {REGISTRY_KEY_PATH}\n\n" +
+                    $"Registry ključ nije pronađen: {putanjaKljuca}\n\n" +
                     "Program mora prvo biti podešen (Finans ili MultiFin instaliran/konfigurisan na ovom računaru).",
                     "Greška", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return "";
